@@ -108,13 +108,10 @@ namespace Microsoft.Workbench.Messaging.SDK
         public MessageMetadataAttribute(Type argumentsType, Type resultType, string method)
         {
             ArgumentsType = argumentsType;
-            ResultType = resultType;
             Opcode = method;
         }
 
         public Type ArgumentsType { get; }
-
-        public Type ResultType { get; }
 
         public string Opcode { get; }
     }

@@ -57,8 +57,7 @@ namespace BackEnd.Tests
         [Fact]
         public void RelativePath_OnlyADotSlashPathIsResolvedAgainstTheBasePath()
         {
-            var source = (DataSourcePropertyValue)Assert.Single(Convert("paths:\n  - file: ./data/a.csv\n", "/base").Activity.Blocks).Values["path"];
-            Assert.Equal((DataSourceTarget.Local, "/base/data/a.csv"), (source.Target, Assert.Single(source.ResourceDetails).Path));
+            ConverterTests.AssertGetFiles(Convert("paths:\n  - file: ./data/a.csv\n", "/base"), DataSourceTarget.Local, "/base/data/a.csv");
 
             var error = Assert.Throws<NotSupportedException>(() => Convert("paths:\n  - file: data/a.csv\n", "/base"));
             Assert.Equal("Failed to create uri from data/a.csv", error.Message);

@@ -15,16 +15,16 @@ namespace BackEnd.Tests
     {
         private const string Http = "paths:\n  - file: https://example.com/a.csv\n";
 
-        internal static DataFlow Convert(string yaml, string basePath = null)
+        private static DataFlow Convert(string yaml, string basePath = null)
         {
             return new RsDataflowToDataflowConverter("sub", "ws", "rg", basePath).Convert(yaml);
         }
 
-        internal static List<BlockArguments> Steps(string yaml) => Convert(yaml).Activity.Blocks;
+        private static List<BlockArguments> Steps(string yaml) => Convert(yaml).Activity.Blocks;
 
         private static BlockArguments Last(string transformations) => Steps(Http + "transformations:\n" + transformations).Last();
 
-        internal static void AssertDatastores(DataFlow flow, params (string, string, string, string, string)[] expected)
+        private static void AssertDatastores(DataFlow flow, params (string, string, string, string, string)[] expected)
         {
             var step = Assert.Single(flow.Activity.Blocks);
             var datastores = (List<DatastoreValue>)step.Values["datastores"];
