@@ -659,15 +659,13 @@ namespace DPrep.Engine.BackCompat
                             dateTimeArgs.EnsureOnlySupportedFields(new[] { "formats", "date_constant" }, $"{column}->column_type->datetime");
                             dateTimeArgs.EnsureRequiredFields(new[] { "formats" }, $"{column}->column_type->datetime");
                             List<string> formats;
-                            // 'formats' must be a list. The string fallback checks the datetime
-                            // value itself rather than 'formats', and that value is already known
-                            // to be a map on this branch.
+                            // 'formats' is a list or a single format string.
                             if (dateTimeArgs["formats"] is List<object> formatsList)
                             {
                                 formats = formatsList.Select(f => f.ToString()).ToList();
                                 arguments["dateTimeFormats"] = formats;
                             }
-                            else if (targetType["datetime"] is string item)
+                            else if (dateTimeArgs["formats"] is string item)
                             {
                                 formats = new List<string> { item };
                                 arguments["dateTimeFormats"] = formats;
@@ -1020,7 +1018,7 @@ namespace DPrep.Engine.BackCompat
                     throw new ArgumentException($"Only 'amldatastore' handler is supported, got {handler}.");
                 }
 
-                var query = document.QuerySource;
+                var query = document.QuerySource.Query;
                 long? queryTimeout = null;
                 if (document.QuerySource.HandlerArguments != null)
                 {
@@ -1043,8 +1041,8 @@ namespace DPrep.Engine.BackCompat
                     }
                 }
 
-                // The connection must be a datastore name string. The whole QuerySource object is
-                // passed as the "path" value.
+                // The connection must be a datastore name string. The query text is passed as the
+                // "path" value.
                 if (document.QuerySource.Connection is string datastoreName)
                 {
                     dataflow = dataflow.AddStep(new BlockArguments(
@@ -1182,7 +1180,7 @@ namespace DPrep.Engine.BackCompat
             {
                 if (!string.IsNullOrEmpty(this.BasePath))
                 {
-                    return System.IO.Path.Join(this.BasePath, path.TrimStart('.', '/', '\\')).Replace('\\', '/');
+                    return System.IO.Path.Join(this.BasePath, Regex.Replace(path, @"^(\.?[/\\])+", string.Empty)).Replace('\\', '/');
                 }
             }
             return path;

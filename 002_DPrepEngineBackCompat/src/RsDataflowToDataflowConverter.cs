@@ -774,7 +774,7 @@ namespace DPrep.Engine.BackCompat
                     throw new ArgumentException($"Only 'amldatastore' handler is supported, got {handler}.");
                 }
 
-                var path = document.QuerySource;
+                var path = document.QuerySource.Query;
                 long? queryTimeout = null;
 
                 if (document.QuerySource.HandlerArguments != null)
@@ -888,9 +888,8 @@ namespace DPrep.Engine.BackCompat
             // base "/data" with "./a/b.csv" gives "/data/a/b.csv".
             if (path.StartsWith("./") && !string.IsNullOrEmpty(BasePath))
             {
-                // TrimStart removes every leading '.', '/' and '\' character, so "./../x" also
-                // becomes "x".
-                return Path.Join(BasePath, path.TrimStart(new char[] { '.', '/', '\\' })).Replace('\\', '/');
+                // Only the leading "./" segments are removed, so "./../x" stays "../x".
+                return Path.Join(BasePath, Regex.Replace(path, @"^(\.?[/\\])+", string.Empty)).Replace('\\', '/');
             }
 
             return path;

@@ -17,7 +17,9 @@ namespace Microsoft.Workbench.Messaging.MessageServer
         public CancelMessageMessage(int messageId, Arguments arguments)
         {
             Id = messageId;
-            _arguments = arguments;
+            // The loop reads IdToCancel before the request is processed, so null arguments are
+            // rejected here, where they make the request malformed.
+            _arguments = arguments ?? throw new System.ArgumentNullException(nameof(arguments));
         }
 
         /// <summary>

@@ -50,9 +50,8 @@ namespace Microsoft.Workbench.Messaging.MessageServer
                 // When the argument type is void no arguments are read and only the (int)
                 // constructor is invoked.
                 object argsObj = x.metadata.ArgumentsType != typeof(void) ? serializer.Deserialize(StripLeadingUnderscoreFromNames(args).CreateReader(), x.metadata.ArgumentsType) : null;
-                // A "data" value that deserializes to null also selects the one-argument
-                // constructor.
-                return (IRequestMessage) x.constructor.Invoke(argsObj != null ? new object[] { messageId, argsObj } : new object[] { messageId });
+                // A "data" value that deserializes to null is passed on as null arguments.
+                return (IRequestMessage) x.constructor.Invoke(x.metadata.ArgumentsType != typeof(void) ? new object[] { messageId, argsObj } : new object[] { messageId });
             }) }).Select(x => new { opCode = x.x.metadata.Opcode, parseFn = x.parseFn }).ToDictionary(p => p.opCode, p => p.parseFn);
         }
 

@@ -82,7 +82,10 @@ namespace Microsoft.Workbench.Messaging.MessageServer
                     });
                 // Skipped when the logger or handler throws, so such entries stay until
                 // CancelMessage or Dispose.
-                this._cancellationTokens.Remove(message.Id);
+                if (this._cancellationTokens.Remove(message.Id, out var finishedSource))
+                {
+                    finishedSource.Dispose();
+                }
 
                 this.ResponseAvailable?.Invoke(this, response);
                 return true;
@@ -122,6 +125,7 @@ namespace Microsoft.Workbench.Messaging.MessageServer
             {
                 source.Cancel();
                 this._cancellationTokens.Remove(messageId);
+                source.Dispose();
             }
         }
     }

@@ -55,6 +55,16 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void QuerySource_ReadsTheQueryFromTheDatastore()
+        {
+            var step = Assert.Single(Convert("query_source:\n  handler: amldatastore\n  connection: sqlstore\n  query: select * from t\n").Activity.Blocks);
+
+            Assert.Equal("ReadDatastoreSqlBlock", step.Type);
+            var datastore = (Dictionary<string, object>)step.Values["datastore"];
+            Assert.Equal(("sqlstore", "select * from t"), (datastore["datastoreName"], datastore["path"]));
+        }
+
+        [Fact]
         public void RelativePath_OnlyADotSlashPathIsResolvedAgainstTheBasePath()
         {
             ConverterTests.AssertGetFiles(Convert("paths:\n  - file: ./data/a.csv\n", "/base"), DataSourceTarget.Local, "/base/data/a.csv");

@@ -119,7 +119,7 @@ namespace BackEnd.Tests
             Assert.Equal("ReadDatastoreSqlBlock", step.Type);
             var datastore = (Dictionary<string, object>)step.Values["datastore"];
             Assert.Equal(("sub", "rg", "ws", "sqlstore"), (datastore["subscription"], datastore["resourceGroup"], datastore["workspaceName"], datastore["datastoreName"]));
-            Assert.Equal("select * from t", ((RsQuerySource)datastore["path"]).Query);
+            Assert.Equal("select * from t", datastore["path"]);
             Assert.Equal(30L, step.Values["queryTimeout"]);
         }
 
@@ -315,7 +315,7 @@ namespace BackEnd.Tests
         [InlineData("[{columns: a, column_type: date}]", "'convert_column_types' unsupported column_type: 'date' for column 'a'.")]
         [InlineData("[{columns: a, column_type: {float_with_decimal_mark: ';'}}]", "'convert_column_types' float_with_decimal_mark must be '.' or ','. Column 'a'.")]
         [InlineData("[{columns: a, column_type: {boolean: x, datetime: y}}]", "'convert_column_types' only single targetType is supported. Found 2 for column 'a'.")]
-        [InlineData("[{columns: a, column_type: {datetime: {formats: x}}}]", "'convert_column_types' expected a single or a list of formats. Column 'a'.")]
+        [InlineData("[{columns: a, column_type: {datetime: {formats: {x: y}}}}]", "'convert_column_types' expected a single or a list of formats. Column 'a'.")]
         [InlineData("[{columns: a}]", "Required field 'column_type' is missing in convert_column_types.")]
         [InlineData("{columns: a}", "'convert_column_types' operation mush have a list of type arguments.")]
         public void ConvertColumnTypes_Mistakes_AreRejected(string conversions, string message)
